@@ -1,8 +1,9 @@
 /*
  * Does the game's part for the add-on in the folder it runs in: marks that folder an active mod,
  * loads the add-on's assembly, creates its Mod classes and runs its [StaticConstructorOnStartup]
- * class constructors as the game does at start-up, then starts playing. At the end it prints the
- * lines this run added to Logs/ai_break.jsonl.
+ * class constructors as the game does at start-up, then starts playing. Each argument that is not a
+ * flag is a prompt, handed to the AI add-ons' builders as in play. At the end it prints the lines
+ * this run added to Logs/ai_break.jsonl.
  */
 using System;
 using System.IO;
@@ -22,6 +23,12 @@ namespace AIBreakRecorder.Example
             string logPath = Path.Combine(root, "Logs", "ai_break.jsonl");
             long start = File.Exists(logPath) ? new FileInfo(logPath).Length : 0;
             Start(root, args.Contains("--dev"));
+            // As the menu add-on does when its recorder setting is turned off.
+            if (args.Contains("--recorder-off")) UtilityFrameworkMenu.MenuMod.settings.breakRecorderAI = false;
+            foreach (string prompt in args.Where(a => !a.StartsWith("--")))
+            {
+                BuildPrompts(prompt);
+            }
 
             // The writer thread appends in the background: wait until the file stops growing.
             long size = -1;
@@ -62,6 +69,16 @@ namespace AIBreakRecorder.Example
             Find.TickManager = new TickManager { TicksGame = 60000, CurTimeSpeed = TimeSpeed.Normal };
             Find.CurrentMap = new Map();
             Find.CurrentMap.mapPawns.AllPawnsCount = 3;
+        }
+
+        /// <summary>
+        /// What the three AI add-ons build for a prompt; returns the chat request in JSON.
+        /// </summary>
+        public static string BuildPrompts(string prompt)
+        {
+            RimChat.AI.AIPromptBuilder.BuildPrompt("A colony of 3 in play.", prompt);
+            RimMind.Core.Internal.RequestFabricator.BuildRequest(prompt);
+            return RimTalk.Util.RimTalkUtil.BuildRequestJson(prompt);
         }
     }
 }
