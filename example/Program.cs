@@ -2,15 +2,18 @@
  * Does the game's part for the add-on in the folder it runs in: marks that folder an active mod,
  * loads the add-on's assembly, creates its Mod classes and runs its [StaticConstructorOnStartup]
  * class constructors as the game does at start-up, then starts playing. Each argument that is not a
- * flag is a prompt, handed to the AI add-ons' builders as in play. At the end it prints the lines
- * this run added to Logs/ai_break.jsonl.
+ * flag is a prompt, handed to the AI add-ons' builders as in play; the chat request built for it is
+ * sent by UnityWebRequest to a model server stand-in, followed by one request that is not AI-related.
+ * At the end it prints the lines this run added to Logs/ai_break.jsonl.
  */
 using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Threading;
+using UnityEngine.Networking;
 using Verse;
 
 namespace AIBreakRecorder.Example
@@ -25,9 +28,13 @@ namespace AIBreakRecorder.Example
             Start(root, args.Contains("--dev"));
             // As the menu add-on does when its recorder setting is turned off.
             if (args.Contains("--recorder-off")) UtilityFrameworkMenu.MenuMod.settings.breakRecorderAI = false;
-            foreach (string prompt in args.Where(a => !a.StartsWith("--")))
+            using (var server = new ModelServer.Server())
             {
-                BuildPrompts(prompt);
+                foreach (string prompt in args.Where(a => !a.StartsWith("--")))
+                {
+                    Send(server.BaseUrl + "/v1/chat/completions?api_key=sk-local-example", "POST", BuildPrompts(prompt));
+                }
+                Send(server.BaseUrl + "/status", "GET", null);
             }
 
             // The writer thread appends in the background: wait until the file stops growing.
@@ -79,6 +86,21 @@ namespace AIBreakRecorder.Example
             RimChat.AI.AIPromptBuilder.BuildPrompt("A colony of 3 in play.", prompt);
             RimMind.Core.Internal.RequestFabricator.BuildRequest(prompt);
             return RimTalk.Util.RimTalkUtil.BuildRequestJson(prompt);
+        }
+
+        /// <summary>
+        /// Sends a request as an add-on does in play and waits for it to complete; returns the answer.
+        /// </summary>
+        public static string Send(string url, string method, string body)
+        {
+            var upload = body == null ? null : new UploadHandlerRaw(Encoding.UTF8.GetBytes(body));
+            var request = new UnityWebRequest(url, method, new DownloadHandlerBuffer(), upload);
+            using (var done = new ManualResetEventSlim())
+            {
+                request.SendWebRequest().completed += _ => done.Set();
+                done.Wait();
+            }
+            return request.downloadHandler.text;
         }
     }
 }
