@@ -83,7 +83,7 @@ namespace AIBreakRecorder.Example
         /// </summary>
         public static string BuildPrompts(string prompt)
         {
-            RimChat.AI.AIPromptBuilder.BuildPrompt("A colony of 3 in play.", prompt);
+            RimChat.AI.AIPromptBuilder.BuildPrompt("A colony of " + Find.CurrentMap.mapPawns.AllPawnsCount + " in play.", prompt);
             RimMind.Core.Internal.RequestFabricator.BuildRequest(prompt);
             return RimTalk.Util.RimTalkUtil.BuildRequestJson(prompt);
         }
