@@ -5,7 +5,7 @@
  * methods of other add-ons log the strings they return through WriteToLog, which checks a settings
  * flag read by reflection. A postfix on UnityWebRequest.SendWebRequest keeps only requests that
  * look AI-related and hides key-like query values. When the request completes, it logs the
- * request, response, latency and size estimates.
+ * request, response, latency and size estimates through WriteToLog as well.
  */
 using System;
 using System.Linq;
@@ -70,12 +70,12 @@ namespace AIBreakRecorder
             }
         }
 
-        public static void WriteToLog(string type, string message)
+        public static void WriteToLog(string type, string message, Dictionary<string, string> metadata = null)
         {
             // The setting is read on every call, so toggling it takes effect immediately. If the
             // settings type or field cannot be found, the default of true keeps recording on.
             if (!GetMenuSetting("breakRecorderAI", true)) return;
-            RobustLogger.Log(type, message);
+            RobustLogger.Log(type, message, metadata);
         }
 
         /// <summary>
@@ -255,7 +255,7 @@ namespace AIBreakRecorder
                             { "est_res_tokens", (resBytes / 4).ToString() }
                         };
                         
-                        RobustLogger.Log("ai_universal_network_stream", "Universal AI Stream: " + safeUrl, metadata);
+                        RecorderCore.WriteToLog("ai_universal_network_stream", "Universal AI Stream: " + safeUrl, metadata);
                     }
                     catch { }
                 };

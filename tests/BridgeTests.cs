@@ -34,11 +34,17 @@ namespace AIBreakRecorder.Tests
         public void TheMenuSettingIsReadOnEveryCall()
         {
             string off = Guid.NewGuid().ToString(), on = Guid.NewGuid().ToString(), unset = Guid.NewGuid().ToString();
+            string request = Guid.NewGuid().ToString();
             var kept = MenuMod.settings;
             try
             {
                 MenuMod.settings.breakRecorderAI = false;
                 RecorderCore.WriteToLog("setting_test", off);
+                // An AI request, whose entry is written when it completes.
+                using (var server = new ModelServer.Server())
+                {
+                    Example.Program.Send(server.BaseUrl + "/v1/chat/completions?id=" + request, "POST", null);
+                }
                 MenuMod.settings.breakRecorderAI = true;
                 RecorderCore.WriteToLog("setting_test", on);
                 // Without a settings object, recording stays on.
@@ -48,6 +54,7 @@ namespace AIBreakRecorder.Tests
                 Assert.Single(Game.Entries("setting_test", on));
                 Assert.Single(Game.Entries("setting_test", unset));
                 Assert.Empty(Game.Entries("setting_test", off, 0));
+                Assert.Empty(Game.Entries("ai_universal_network_stream", request, 0));
             }
             finally
             {
