@@ -41,10 +41,7 @@ namespace AIBreakRecorder.Tests
                 MenuMod.settings.breakRecorderAI = false;
                 RecorderCore.WriteToLog("setting_test", off);
                 // An AI request, whose entry is written when it completes.
-                using (var server = new ModelServer.Server())
-                {
-                    Example.Program.Send(server.BaseUrl + "/v1/chat/completions?id=" + request, "POST", null);
-                }
+                Example.Program.Send(NetworkTests.Server.BaseUrl + "/v1/chat/completions?id=" + request, "POST", null);
                 MenuMod.settings.breakRecorderAI = true;
                 RecorderCore.WriteToLog("setting_test", on);
                 // Without a settings object, recording stays on.

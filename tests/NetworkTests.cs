@@ -8,7 +8,7 @@ namespace AIBreakRecorder.Tests
     [Collection("game")]
     public class NetworkTests
     {
-        private static readonly ModelServer.Server Server = new ModelServer.Server();
+        internal static readonly ModelServer.Server Server = new ModelServer.Server();
 
         [Fact]
         public void AnAIRequestIsLoggedRedactedWithItsAnswerSizesAndLatency()
