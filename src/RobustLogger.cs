@@ -38,8 +38,8 @@ namespace AIBreakRecorder
         public static void Initialize(string logFilePath)
         {
             _logPath = logFilePath;
-            string folderUlt = Path.GetDirectoryName(_logPath);
-            if (!Directory.Exists(folderUlt)) Directory.CreateDirectory(folderUlt);
+            string logFolder = Path.GetDirectoryName(_logPath);
+            if (!Directory.Exists(logFolder)) Directory.CreateDirectory(logFolder);
 
             RotateIfNeeded();
 
@@ -67,7 +67,7 @@ namespace AIBreakRecorder
             int tick = -1;
             string state = "MainMenu";
             string speed = "None";
-            int pc = 0;
+            int pawnCount = 0;
 
             try
             {
@@ -78,7 +78,7 @@ namespace AIBreakRecorder
                     speed = Find.TickManager != null ? Find.TickManager.CurTimeSpeed.ToString() : "Unknown";
                     if (Find.CurrentMap != null && Find.CurrentMap.mapPawns != null)
                     {
-                        pc = Find.CurrentMap.mapPawns.AllPawnsCount;
+                        pawnCount = Find.CurrentMap.mapPawns.AllPawnsCount;
                     }
                 }
             }
@@ -87,7 +87,7 @@ namespace AIBreakRecorder
             sb.AppendFormat(",\"tick\":{0}", tick);
             sb.AppendFormat(",\"state\":\"{0}\"", state);
             sb.AppendFormat(",\"speed\":\"{0}\"", speed);
-            sb.AppendFormat(",\"pawns\":{0}", pc);
+            sb.AppendFormat(",\"pawns\":{0}", pawnCount);
 
             if (customMetadata != null && customMetadata.Count > 0)
             {
@@ -145,9 +145,9 @@ namespace AIBreakRecorder
                     }
                 }
 
-                string bckp1 = _logPath + ".1";
-                if (File.Exists(bckp1)) File.Delete(bckp1);
-                File.Move(_logPath, bckp1);
+                string firstBackup = _logPath + ".1";
+                if (File.Exists(firstBackup)) File.Delete(firstBackup);
+                File.Move(_logPath, firstBackup);
             }
             catch (Exception ex)
             {
