@@ -182,8 +182,7 @@ namespace AIBreakRecorder
                     {
                         // Rotation is checked once per batch rather than once per entry.
                         RotateIfNeeded();
-                        string fullText = string.Join("", batch.ToArray());
-                        File.AppendAllText(_logPath, fullText);
+                        File.AppendAllText(_logPath, string.Join("", batch));
                     }
                     catch { }
                     // The batch is cleared even when the write failed, so those entries are
